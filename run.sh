@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Builds Security, starts a throw-away PostgreSQL (127.0.0.1:5433) and the HRM stand-in (127.0.0.1:5081),
-# loads the SQL, then: "test" runs the tests, "start" the server.
-# Usage: bash run.sh test | start [HRM-RECORDS.json]
+# loads the SQL, then: "test" runs the tests, "start" the server, "example" the CustomAttribute example.
+# Usage: bash run.sh test | start [HRM-RECORDS.json] | example [HRM-RECORDS.json]
 set -euo pipefail
 mode=${1:-test}
 records=${2:+$(realpath "$2")}
@@ -35,5 +35,6 @@ hrm=$!
 case "$mode" in
     test) dotnet test tests/Tests.csproj ;;
     start) dotnet build src/Security.csproj -v q -nologo && mono src/bin/Debug/net48/Security.exe ;;
-    *) echo "usage: bash run.sh test | start [HRM-RECORDS.json]" >&2; exit 2 ;;
+    example) dotnet build example/Example.csproj -v q -nologo && mono example/bin/Debug/net48/Example.exe ;;
+    *) echo "usage: bash run.sh test | start [HRM-RECORDS.json] | example [HRM-RECORDS.json]" >&2; exit 2 ;;
 esac

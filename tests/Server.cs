@@ -65,6 +65,8 @@ namespace Security.Tests
 
             public void Start(string url)
             {
+                // Web API finds controllers among the loaded assemblies: load the example's.
+                GC.KeepAlive(typeof(QUADARIO.Example.HoSoController));
                 server = Startup.Start(url);
             }
 
