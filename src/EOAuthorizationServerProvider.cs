@@ -215,7 +215,7 @@ namespace QUADARIO.WebAPI
                             identity.AddClaim(new Claim("userId", khachhangs.First().Id.ToString()));
                             identity.AddClaim(new Claim("fullName", khachhangs.First().TenDayDu.ToString()));
                             identity.AddClaim(new Claim("maNhanVien", khachhangs.First().MaNhanVien));
-                            identity.AddClaim(new Claim("sodkkd", khachhangs.First().SoDKKD));
+                            identity.AddClaim(new Claim("sodkkd", khachhangs.First().SoDKKD ?? ""));
                             var props = new AuthenticationProperties(new Dictionary<string, string>
                     {
                         { "client_id", context.ClientId == null ? string.Empty : context.ClientId },
