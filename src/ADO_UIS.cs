@@ -1,6 +1,4 @@
-using System.Configuration;
 using System.Data;
-using Npgsql;
 using VALRIVIA.UseFul;
 
 namespace QUADARIO.Security.Rest.v1
@@ -21,17 +19,13 @@ namespace QUADARIO.Security.Rest.v1
 
         private static DataTable Read(string sql, params object[] args)
         {
-            using (var connection = new NpgsqlConnection(ConfigurationManager.ConnectionStrings["UIS"].ConnectionString))
-            using (var command = new NpgsqlCommand(sql, connection))
+            return Database.Execute("UIS", sql, args, command =>
             {
-                for (var i = 0; i < args.Length; i++)
-                    command.Parameters.AddWithValue(i.ToString(), args[i] ?? "");
-                connection.Open();
                 var table = new DataTable();
                 using (var reader = command.ExecuteReader())
                     table.Load(reader);
                 return table;
-            }
+            });
         }
     }
 }

@@ -25,7 +25,24 @@ namespace VALRIVIA.UseFul
 
         public static string CommaSeparateString<T>(this IEnumerable<T> items, Func<T, string> selector)
         {
-            return string.Join(",", items.Select(selector));
+            return items.CommaSeparate(selector);
+        }
+    }
+
+    public static class Database
+    {
+        /// <summary>Runs <paramref name="sql"/> on the connection string named <paramref name="connectionName"/>,
+        /// with <paramref name="args"/> as the parameters <c>@0</c>, <c>@1</c>, ….</summary>
+        public static TResult Execute<TResult>(string connectionName, string sql, object[] args, Func<NpgsqlCommand, TResult> run)
+        {
+            using (var connection = new NpgsqlConnection(ConfigurationManager.ConnectionStrings[connectionName].ConnectionString))
+            using (var command = new NpgsqlCommand(sql, connection))
+            {
+                for (var i = 0; i < args.Length; i++)
+                    command.Parameters.AddWithValue(i.ToString(), args[i] ?? DBNull.Value);
+                connection.Open();
+                return run(command);
+            }
         }
     }
 
@@ -124,14 +141,7 @@ namespace VALRIVIA.UseFul
 
         private TResult Execute<TResult>(string sql, object[] args, Func<NpgsqlCommand, TResult> run)
         {
-            using (var connection = new NpgsqlConnection(ConfigurationManager.ConnectionStrings[connectionName].ConnectionString))
-            using (var command = new NpgsqlCommand(sql, connection))
-            {
-                for (var i = 0; i < args.Length; i++)
-                    command.Parameters.AddWithValue(i.ToString(), args[i] ?? DBNull.Value);
-                connection.Open();
-                return run(command);
-            }
+            return Database.Execute(connectionName, sql, args, run);
         }
     }
 }

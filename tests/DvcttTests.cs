@@ -1,7 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
-using Npgsql;
+using VALRIVIA.UseFul;
 using Xunit;
 using static Security.Tests.Server;
 
@@ -21,7 +21,7 @@ namespace Security.Tests
         private static string Customer(string maNhanVien = null)
         {
             var name = NewName("kh");
-            Sql("INSERT INTO NguoiDung (TenDangNhap, MatKhau, TenDayDu, MaNhanVien) VALUES (@0, md5('pw'), 'Công dân ' || @0, @1)", name, (object)maNhanVien ?? DBNull.Value);
+            Sql("INSERT INTO NguoiDung (TenDangNhap, MatKhau, TenDayDu, MaNhanVien) VALUES (@0, md5('pw'), 'Công dân ' || @0, @1)", name, maNhanVien);
             return name;
         }
 
@@ -29,14 +29,9 @@ namespace Security.Tests
         private static string Student()
         {
             var id = NewName("sv");
-            using (var connection = new NpgsqlConnection(ConfigurationManager.ConnectionStrings["UIS"].ConnectionString))
-            using (var command = new NpgsqlCommand("INSERT INTO Student (StudentID, PW, Email, StudentName, FirstName, LastName, Gender, BirthDay, ClassStudentID) " +
-                "VALUES (@0, md5('sv'), @0 || '@sv.vn', 'Sinh viên ' || @0, 'An', 'Nguyễn', true, '15/03/2003', 'K63')", connection))
-            {
-                command.Parameters.AddWithValue("0", id);
-                connection.Open();
-                command.ExecuteNonQuery();
-            }
+            Database.Execute("UIS", "INSERT INTO Student (StudentID, PW, Email, StudentName, FirstName, LastName, Gender, BirthDay, ClassStudentID) " +
+                "VALUES (@0, md5('sv'), @0 || '@sv.vn', 'Sinh viên ' || @0, 'An', 'Nguyễn', true, '15/03/2003', 'K63')", new object[] { id },
+                command => command.ExecuteNonQuery());
             return id;
         }
 

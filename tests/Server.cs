@@ -7,8 +7,8 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Web.Script.Serialization;
-using Npgsql;
 using QUADARIO.WebAPI;
+using VALRIVIA.UseFul;
 using Xunit;
 
 namespace Security.Tests
@@ -103,14 +103,7 @@ namespace Security.Tests
 
         public static object Sql(string sql, params object[] args)
         {
-            using (var connection = new NpgsqlConnection(ConfigurationManager.ConnectionStrings["Security"].ConnectionString))
-            using (var command = new NpgsqlCommand(sql, connection))
-            {
-                for (var i = 0; i < args.Length; i++)
-                    command.Parameters.AddWithValue(i.ToString(), args[i]);
-                connection.Open();
-                return command.ExecuteScalar();
-            }
+            return Database.Execute("Security", sql, args, command => command.ExecuteScalar());
         }
 
         public static string NewName(string prefix)
