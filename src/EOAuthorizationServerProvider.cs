@@ -148,6 +148,11 @@ namespace QUADARIO.WebAPI
                             if (!string.IsNullOrEmpty(userinfo.NgaySinh)) nguoidung.NgaySinh = Convert.ToDateTime(userinfo.NgaySinh, culture);
                             nguoidung.Insert();
                         }
+                        if (nguoidung.MatKhau != context.Password.AsEncodeMD5())
+                        {
+                            context.SetError("invalid_grant", " Sai mật khẩu");
+                            return;
+                        }
                         Id = nguoidung.Id.Value;
                         Email = nguoidung.Email;
                         var identity = new ClaimsIdentity(context.Options.AuthenticationType);
@@ -186,7 +191,7 @@ namespace QUADARIO.WebAPI
                             context.SetError("invalid_grant", "Có hơn 1 tên đăng nhập này vui lòng liên hệ quản trị kiểm tra tài khoản ");
                             return;
                         }
-                        if (khachhangs.First().MatKhau != context.Password.AsEncodeMD5() && (data["loaiTaiKhoan"] != "365" && data["loaiTaiKhoan"] != "Google"))
+                        if (khachhangs.First().MatKhau != context.Password.AsEncodeMD5())
                         {
                             context.SetError("invalid_grant", " Sai mật khẩu");
                             return;
@@ -267,7 +272,7 @@ namespace QUADARIO.WebAPI
                                 return;
                             }
 
-                            if (khachhangs.First().MatKhau != context.Password.AsEncodeMD5() && (data["loaiTaiKhoan"] != "365" && data["loaiTaiKhoan"] != "Google"))
+                            if (khachhangs.First().MatKhau != context.Password.AsEncodeMD5())
                             {
                                 context.SetError("invalid_grant", " Sai mật khẩu");
                                 return;
@@ -334,7 +339,7 @@ namespace QUADARIO.WebAPI
                                 return;
                             }
 
-                            if (khachhangs.First().MatKhau != context.Password.AsEncodeMD5() && (data["loaiTaiKhoan"] != "365" && data["loaiTaiKhoan"] != "Google"))
+                            if (khachhangs.First().MatKhau != context.Password.AsEncodeMD5())
                             {
                                 context.SetError("invalid_grant", " Sai mật khẩu");
                                 return;
@@ -400,7 +405,7 @@ namespace QUADARIO.WebAPI
                                 return;
                             }
 
-                            if (khachhangs.First().MatKhau != context.Password.AsEncodeMD5() && (data["loaiTaiKhoan"] != "365" && data["loaiTaiKhoan"] != "Google"))
+                            if (khachhangs.First().MatKhau != context.Password.AsEncodeMD5())
                             {
                                 context.SetError("invalid_grant", " Sai mật khẩu");
                                 return;
@@ -466,6 +471,7 @@ namespace QUADARIO.WebAPI
                                     context.SetError("invalid_grant", "#518 Tài khoản office365 này chưa được đăng ký trên phần mềm " + context.UserName);
                                     return;
                                 }
+                                dtCheck = QUADARIO.Security.Rest.v1.ADO_UIS.CheckLogin(context.UserName, context.Password);
                             }
 
                             if (!(dtCheck.Rows.Count > 0))
@@ -596,13 +602,7 @@ namespace QUADARIO.WebAPI
                         return;
                     }
 
-                    if (objND.MatKhau != context.Password.AsEncodeMD5() &&
-                        (
-                        (data["loaiTaiKhoan"] != "365")
-                        &&
-                        (data["loaiTaiKhoan"] != "Google")
-                        )
-                     )
+                    if (objND.MatKhau != context.Password.AsEncodeMD5())
                     {
                         context.SetError("invalid_grant", " Sai mật khẩu");
                         return;
@@ -702,8 +702,8 @@ namespace QUADARIO.WebAPI
                     identity.AddClaim(new Claim("NhomId",
                         NhomLamViecs.CommaSeparate(t => t.Id)));
                     identity.AddClaim(new Claim("donViId", objND.DonViId.ToString()));
-                    identity.AddClaim(new Claim("tenDonVi", donVi.Ten ?? ""));
-                    if (donVi.MaPhongBan != null)
+                    identity.AddClaim(new Claim("tenDonVi", donVi?.Ten ?? ""));
+                    if (donVi?.MaPhongBan != null)
                         identity.AddClaim(new Claim("maDonVi", donVi.MaPhongBan));
                     identity.AddClaim(new Claim("Scope", "OneGate"));
                     identity.AddClaim(new Claim("socccd", nd.First().SoCCCD ?? ""));
@@ -722,7 +722,7 @@ namespace QUADARIO.WebAPI
                         { "userId", objND.Id.ToString() },
                         { "userEmail", objND.Email==null?"":objND.Email },
                         { "donViId", objND.DonViId.ToString() },
-                        { "maDonVi", donVi.MaPhongBan==null?"":donVi.MaPhongBan },
+                        { "maDonVi", donVi?.MaPhongBan==null?"":donVi.MaPhongBan },
                         { "tenDonVi", donVi==null?"":donVi.Ten},
                         { "phongBanId", nhanVien.PhongBanId.ToString() },
                         { "tenPhongBan", danhsachPhong.CommaSeparateString(x => x.Ten) },
@@ -747,12 +747,13 @@ namespace QUADARIO.WebAPI
         {
             var originalClient = context.Ticket.Properties.Dictionary["client_id"];
             var currentClient = context.ClientId;
+            var principal = new ClaimsPrincipal(context.Ticket.Identity);
 
             if (currentClient == "DVCTTApp")
             {
                 var khachhangs = QUADARIO.KhachHang.KhachHangContext.NguoiDungs
                     .All("(TenDangNhap =@0 or ( ISNULL(Email,'')<>'' and Email=@0)) and Loai=@1 ", null, 0,
-                    ClaimsPrincipal.Current.Identity.Name, "khachhang");
+                    context.Ticket.Identity.Name, "khachhang");
                 if (khachhangs.Count() == 0)
                 {
                     context.SetError("invalid_grant", "Thông tin không hợp lệ.");
@@ -763,7 +764,7 @@ namespace QUADARIO.WebAPI
             {
                 var nd = Security.NDContext.NguoiDungs
                     .All("(TenDangNhap =@0 or ( ISNULL(Email,'')<>'' and Email=@0)) and ISNULL(Loai,'')<>@1 and ISNULL(DaXoa,0) <> 1", null, 0,
-                    ClaimsPrincipal.Current.Identity.Name, "khachhang");
+                    context.Ticket.Identity.Name, "khachhang");
                 if (nd.Count() == 0)
                 {
                     context.SetError("invalid_grant", "Thông tin không hợp lệ.");
@@ -772,7 +773,7 @@ namespace QUADARIO.WebAPI
             }
 
 
-            if (!ClaimsPrincipal.Current.IsInRole("SuperAdmin"))
+            if (!principal.IsInRole("SuperAdmin"))
             {
 
 
@@ -787,7 +788,7 @@ namespace QUADARIO.WebAPI
                 }
                 if (context.ClientId == "TTHCApp")
                 {
-                    if (!ClaimsPrincipal.Current.IsInRole("Administrators") && !ClaimsPrincipal.Current.IsInRole("AdminCSDLThuTuc"))
+                    if (!principal.IsInRole("Administrators") && !principal.IsInRole("AdminCSDLThuTuc"))
                     {
                         context.SetError("invalid_clientId", "Bạn không được phép truy cập vào ứng dụng này");
                         return Task.FromResult<object>(null);
@@ -795,10 +796,10 @@ namespace QUADARIO.WebAPI
                 }
                 if (context.ClientId == "NDApp")
                 {
-                    if (!ClaimsPrincipal.Current.IsInRole("Administrators") &&
-                        !ClaimsPrincipal.Current.IsInRole("AdminKySo") &&
-                        !ClaimsPrincipal.Current.IsInRole("AdminDonVi") &&
-                        !ClaimsPrincipal.Current.IsInRole("AdminCSDLNguoiDung"))
+                    if (!principal.IsInRole("Administrators") &&
+                        !principal.IsInRole("AdminKySo") &&
+                        !principal.IsInRole("AdminDonVi") &&
+                        !principal.IsInRole("AdminCSDLNguoiDung"))
                     {
                         context.SetError("invalid_clientId", "Bạn không được phép truy cập vào ứng dụng này");
                         return Task.FromResult<object>(null);
@@ -807,8 +808,8 @@ namespace QUADARIO.WebAPI
 
                 if (context.ClientId == "ketQuaApp")
                 {
-                    if (!ClaimsPrincipal.Current.IsInRole("Administrators") &&
-                        !ClaimsPrincipal.Current.IsInRole("AdminKetQua"))
+                    if (!principal.IsInRole("Administrators") &&
+                        !principal.IsInRole("AdminKetQua"))
                     {
                         context.SetError("invalid_clientId", "Bạn không được phép truy cập vào ứng dụng này");
                         return Task.FromResult<object>(null);
@@ -816,8 +817,8 @@ namespace QUADARIO.WebAPI
                 }
                 if (context.ClientId == "KHApp")
                 {
-                    if (!ClaimsPrincipal.Current.IsInRole("Administrators") &&
-                        !ClaimsPrincipal.Current.IsInRole("AdminCSDLKhachHang"))
+                    if (!principal.IsInRole("Administrators") &&
+                        !principal.IsInRole("AdminCSDLKhachHang"))
                     {
                         context.SetError("invalid_clientId", "Bạn không được phép truy cập vào ứng dụng này");
                         return Task.FromResult<object>(null);
@@ -826,7 +827,7 @@ namespace QUADARIO.WebAPI
 
                 if (context.ClientId == "motCuaApp")
                 {
-                    if (ClaimsPrincipal.Current.IsInRole("KhachHangs"))
+                    if (principal.IsInRole("KhachHangs"))
                     {
                         context.SetError("invalid_clientId", "Bạn không được phép truy cập vào ứng dụng này");
                         return Task.FromResult<object>(null);
@@ -893,7 +894,8 @@ namespace QUADARIO.WebAPI
 
         public override Task ValidateClientRedirectUri(OAuthValidateClientRedirectUriContext context)
         {
-            context.Validated(context.RedirectUri);
+            if ((System.Configuration.ConfigurationManager.AppSettings["RedirectUris"] ?? "").Split(',').Contains(context.RedirectUri))
+                context.Validated(context.RedirectUri);
             return Task.FromResult<object>(null);
         }
 

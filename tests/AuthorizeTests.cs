@@ -57,6 +57,10 @@ namespace Security.Tests
             var token = server.Token(null, "grant_type", "authorization_code", "client_id", "motCuaApp", "code", match.Groups[1].Value);
             Assert.Contains("Hồ sơ của " + name, Get("api/HoSo/DanhSach", (string)token["access_token"]).Content.ReadAsStringAsync().Result);
             AssertError(server.Token(null, "grant_type", "authorization_code", "client_id", "motCuaApp", "code", match.Groups[1].Value), "invalid_grant", null);
+
+            var elsewhere = Get("authorize?response_type=code&client_id=motCuaApp&redirect_uri=http://127.0.0.2/cb&state=s1", AccessToken(name));
+            Assert.Equal(HttpStatusCode.BadRequest, elsewhere.StatusCode);
+            Assert.Null(elsewhere.Headers.Location);
         }
 
         [Fact]

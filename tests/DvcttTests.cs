@@ -47,7 +47,7 @@ namespace Security.Tests
         [Fact]
         public void CitizenRefusals()
         {
-            AssertError(server.SignIn("DVCTTApp", Customer(), "sai"), "invalid_grant", " Sai mật khẩu");
+            AssertError(server.SignIn("DVCTTApp", Customer(), "sai", "loaiTaiKhoan", "Google"), "invalid_grant", " Sai mật khẩu");
             var locked = Customer();
             Sql("UPDATE NguoiDung SET KhongChoDangNhap = true WHERE TenDangNhap = @0", locked);
             AssertError(server.SignIn("DVCTTApp", locked, "pw"), "invalid_grant", " Tài khoản đã bị khóa vui lòng liên hệ quản trị");
@@ -70,9 +70,10 @@ namespace Security.Tests
                 var second = uis.SignIn("DVCTTApp", id + "@sv.vn", "sv");
                 Assert.Equal(first["userId"], second["userId"]);
                 Assert.Equal("0", second["vanglai"]);
-                AssertError(uis.SignIn("DVCTTApp", id + "@sv.vn", "sai"), "invalid_grant", " Sai mật khẩu");
+                AssertError(uis.SignIn("DVCTTApp", id + "@sv.vn", "sai", "loaiTaiKhoan", "365"), "invalid_grant", " Sai mật khẩu");
 
                 AssertError(uis.SignIn("DVCTTApp", Student(), "sai"), "invalid_grant", "Vui lòng kiểm lòng kiểm tra lại Username hoặc Password");
+                AssertError(uis.SignIn("DVCTTApp", Student() + "@sv.vn", "sai", "loaiTaiKhoan", "365"), "invalid_grant", "Vui lòng kiểm lòng kiểm tra lại Username hoặc Password");
                 AssertError(uis.SignIn("DVCTTApp", "khong@sv.vn", "", "loaiTaiKhoan", "365"), "invalid_grant",
                     "#518 Tài khoản office365 này chưa được đăng ký trên phần mềm khong@sv.vn");
             }
@@ -83,15 +84,20 @@ namespace Security.Tests
         {
             var email = NewName("cb") + "@x.vn";
             var code = NewName("CB");
+            var other = NewName("cb") + "@x.vn";
+            var password = ConfigurationManager.AppSettings["PwDefault"];
             File.WriteAllText(Environment.GetEnvironmentVariable("HRM_RECORDS"),
-                "[{\"Ho\": \"Trần\", \"Ten\": \"Bình\", \"HoTen\": \"Trần Bình\", \"SoHieuCongChuc\": \"" + code + "\", \"Email\": \"" + email + "\", \"GioiTinh\": true, \"NgaySinh\": \"15/03/1980\"}]");
-            var first = server.SignIn("DVCTTApp", email, "", "dtnophso", "1");
+                "[{\"Ho\": \"Trần\", \"Ten\": \"Bình\", \"HoTen\": \"Trần Bình\", \"SoHieuCongChuc\": \"" + code + "\", \"Email\": \"" + email + "\", \"GioiTinh\": true, \"NgaySinh\": \"15/03/1980\"}," +
+                " {\"HoTen\": \"Lê Chi\", \"SoHieuCongChuc\": \"" + NewName("CB") + "\", \"Email\": \"" + other + "\"}]");
+            var first = server.SignIn("DVCTTApp", email, password, "dtnophso", "1");
             Assert.Equal(200, first["status"]);
             Assert.Equal(code, first["maNhanVien"]);
-            Assert.Equal(code, Sql("SELECT MaNhanVien FROM NguoiDung WHERE Email = @0 AND MatKhau = md5(@1)", email, ConfigurationManager.AppSettings["PwDefault"]));
+            Assert.Equal(code, Sql("SELECT MaNhanVien FROM NguoiDung WHERE Email = @0 AND MatKhau = md5(@1)", email, password));
 
-            var second = server.SignIn("DVCTTApp", email, ConfigurationManager.AppSettings["PwDefault"], "dtnophso", "1");
+            var second = server.SignIn("DVCTTApp", email, password, "dtnophso", "1");
             Assert.Equal(first["userId"], second["userId"]);
+            AssertError(server.SignIn("DVCTTApp", email, "sai", "dtnophso", "1", "loaiTaiKhoan", "365"), "invalid_grant", " Sai mật khẩu");
+            AssertError(server.SignIn("DVCTTApp", other, "sai", "dtnophso", "1"), "invalid_grant", " Sai mật khẩu");
             AssertError(server.SignIn("DVCTTApp", NewName("khong") + "@x.vn", "", "dtnophso", "1"), "invalid_grant", "Vui lòng kiểm tra lại thông tin đăng nhập");
         }
     }

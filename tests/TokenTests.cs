@@ -31,15 +31,14 @@ namespace Security.Tests
             Assert.Equal(Sql("SELECT PhongBanId::text FROM NhanVien n JOIN NguoiDung d ON d.Id = n.NguoiDungId WHERE TenDangNhap = @0", name), token["phongBanId"]);
             Assert.Equal(Sql("SELECT NhomLamViecId::text FROM NguoiDungNhomLamViec l JOIN NguoiDung d ON d.Id = l.NguoiDungId WHERE TenDangNhap = @0", name), token["nhomId"]);
             Assert.NotNull(Sql("SELECT NgayDangNhapCuoiCung FROM NguoiDung WHERE TenDangNhap = @0", name));
-            // By e-mail, and with an Office 365 account no password is asked.
-            var office = server.SignIn("motCuaApp", name + "@x.vn", "", "loaiTaiKhoan", "365");
-            Assert.Equal(token["userId"], office["userId"]);
+            Assert.Equal(token["userId"], server.SignIn("motCuaApp", name + "@x.vn", "pw")["userId"]);
         }
 
         [Fact]
         public void StaffSignInRefusals()
         {
-            AssertError(server.SignIn("motCuaApp", Staff("CanBo"), "sai"), "invalid_grant", " Sai mật khẩu");
+            // An Office 365 or Google account type does not stand in for the password.
+            AssertError(server.SignIn("motCuaApp", Staff("CanBo"), "sai", "loaiTaiKhoan", "365"), "invalid_grant", " Sai mật khẩu");
             AssertError(server.SignIn("motCuaApp", NewName("khong"), "pw"), "invalid_grant", "Chưa có user này.");
             AssertError(server.SignIn("TTHCApp", Staff("CanBo"), "pw"), "invalid_clientId", "Bạn không được phép truy cập vào ứng dụng này");
             Assert.Equal(200, server.SignIn("TTHCApp", Staff("Administrators"), "pw")["status"]);
@@ -82,24 +81,26 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void RefreshTokenWithTheSignInsCookie()
+        public void RefreshTokenForItsOwnUser()
         {
             var signIn = server.SignIn("motCuaApp", Staff("CanBo"), "pw");
-            var refresh = server.Token((string)signIn["access_token"], "grant_type", "refresh_token", "client_id", "motCuaApp", "refresh_token", (string)signIn["refresh_token"]);
+            var refresh = server.Token(null, "grant_type", "refresh_token", "client_id", "motCuaApp", "refresh_token", (string)signIn["refresh_token"]);
             Assert.Equal(200, refresh["status"]);
             Assert.NotEqual(signIn["access_token"], refresh["access_token"]);
             Assert.Equal(signIn["userName"], refresh["userName"]);
 
-            // The app's role checks: NDApp wants an administrator.
-            AssertError(server.Token((string)signIn["access_token"], "grant_type", "refresh_token", "client_id", "NDApp", "refresh_token", (string)signIn["refresh_token"]),
+            // The app's role checks are those of the token's user, not of the cookie's: NDApp wants an administrator.
+            var admin = server.SignIn("motCuaApp", Staff("Administrators"), "pw");
+            AssertError(server.Token((string)admin["access_token"], "grant_type", "refresh_token", "client_id", "NDApp", "refresh_token", (string)signIn["refresh_token"]),
                 "invalid_clientId", "Bạn không được phép truy cập vào ứng dụng này");
         }
 
         [Fact]
         public void RefreshRefusals()
         {
-            var signIn = server.SignIn("motCuaApp", Staff("CanBo"), "pw");
-            // Without the cookie nobody is signed in: the user of an earlier request must not leak into this one.
+            var name = Staff("CanBo");
+            var signIn = server.SignIn("motCuaApp", name, "pw");
+            Sql("UPDATE NguoiDung SET DaXoa = 1 WHERE TenDangNhap = @0", name);
             AssertError(server.Token(null, "grant_type", "refresh_token", "client_id", "motCuaApp", "refresh_token", (string)signIn["refresh_token"]),
                 "invalid_grant", "Thông tin không hợp lệ.");
             AssertError(server.Token((string)signIn["access_token"], "grant_type", "refresh_token", "client_id", "motCuaApp", "refresh_token", "khong-co"),
