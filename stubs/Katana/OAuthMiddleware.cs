@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
 using System.Security.Cryptography;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
@@ -185,7 +184,7 @@ namespace Microsoft.Owin.Security.OAuth
             await options.Provider.RequestToken(request);
             AuthenticationTicket ticket;
             if (!string.IsNullOrEmpty(request.Token) && OAuthAuthorizationServerMiddleware.AccessTokens.TryGetValue(request.Token, out ticket))
-                context.Request.User = Thread.CurrentPrincipal = new ClaimsPrincipal(ticket.Identity);
+                context.Request.User = new ClaimsPrincipal(ticket.Identity);
             await Next.Invoke(context);
         }
     }

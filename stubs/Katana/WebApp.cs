@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -53,8 +52,6 @@ namespace Microsoft.Owin.Hosting
                 { "server.RemoteIpAddress", http.Request.RemoteEndPoint.Address.ToString() },
                 { "server.IsLocal", http.Request.IsLocal }
             });
-            // A pooled thread keeps the principal of the request it served last: reset it.
-            Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity(""), new string[0]);
             try
             {
                 await pipeline.Invoke(context);
