@@ -218,7 +218,7 @@ namespace QUADARIO.WebAPI
                             identity.AddClaim(new Claim(ClaimTypes.Role, "KhachHangs"));
                             identity.AddClaim(new Claim(ClaimTypes.Role, context.UserName));
                             identity.AddClaim(new Claim("userId", khachhangs.First().Id.ToString()));
-                            identity.AddClaim(new Claim("fullName", khachhangs.First().TenDayDu.ToString()));
+                            identity.AddClaim(new Claim("fullName", khachhangs.First().TenDayDu));
                             identity.AddClaim(new Claim("maNhanVien", khachhangs.First().MaNhanVien));
                             identity.AddClaim(new Claim("sodkkd", khachhangs.First().SoDKKD ?? ""));
                             var props = new AuthenticationProperties(new Dictionary<string, string>
@@ -299,7 +299,7 @@ namespace QUADARIO.WebAPI
                                 identity.AddClaim(new Claim(ClaimTypes.Role, "KhachHangs"));
                                 identity.AddClaim(new Claim(ClaimTypes.Role, context.UserName));
                                 identity.AddClaim(new Claim("userId", khachhangs.First().Id.ToString()));
-                                identity.AddClaim(new Claim("fullName", khachhangs.First().TenDayDu.ToString()));
+                                identity.AddClaim(new Claim("fullName", khachhangs.First().TenDayDu));
 
                                 var props = new AuthenticationProperties(new Dictionary<string, string>
                     {
@@ -366,7 +366,7 @@ namespace QUADARIO.WebAPI
                                 identity.AddClaim(new Claim(ClaimTypes.Role, "KhachHangs"));
                                 identity.AddClaim(new Claim(ClaimTypes.Role, context.UserName));
                                 identity.AddClaim(new Claim("userId", khachhangs.First().Id.ToString()));
-                                identity.AddClaim(new Claim("fullName", khachhangs.First().TenDayDu.ToString()));
+                                identity.AddClaim(new Claim("fullName", khachhangs.First().TenDayDu));
                                 var props = new AuthenticationProperties(new Dictionary<string, string>
                     {
                         { "client_id", context.ClientId == null ? string.Empty : context.ClientId },
@@ -433,7 +433,7 @@ namespace QUADARIO.WebAPI
                                 identity.AddClaim(new Claim(ClaimTypes.Role, "KhachHangs"));
                                 identity.AddClaim(new Claim(ClaimTypes.Role, context.UserName));
                                 identity.AddClaim(new Claim("userId", khachhangs.First().Id.ToString()));
-                                identity.AddClaim(new Claim("fullName", khachhangs.First().TenDayDu.ToString()));
+                                identity.AddClaim(new Claim("fullName", khachhangs.First().TenDayDu));
                                 identity.AddClaim(new Claim("vanglai", dt.Rows.Count <= 0 ? "1" : "0"));
                                 var props = new AuthenticationProperties(new Dictionary<string, string>
                     {
@@ -689,10 +689,10 @@ namespace QUADARIO.WebAPI
                         }
                     }
                     var identity = new ClaimsIdentity(context.Options.AuthenticationType);
-                    identity.AddClaim(new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", context.UserName));
+                    identity.AddClaim(new Claim(ClaimTypes.Name, context.UserName));
                     foreach (var n in nhomQuyens)
                     {
-                        identity.AddClaim(new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", n.Ten.ToString()));
+                        identity.AddClaim(new Claim(ClaimTypes.Role, n.Ten));
                     }
                     identity.AddClaim(new Claim(ClaimTypes.Role, context.UserName));
                     identity.AddClaim(new Claim("userId", objND.Id.ToString()));
