@@ -249,15 +249,15 @@ namespace QUADARIO.WebAPI
                     var khachhangs = QUADARIO.KhachHang.KhachHangContext.NguoiDungs
                         .All("(TenDangNhap =@0 or ( ISNULL(Email,'')<>'' and Email=@0)) and MaNhanVien is null ", null, 0,
                         context.UserName);
-                    String CheckLoginUIS = System.Configuration.ConfigurationSettings.AppSettings["CheckLoginUIS"];
-                    if (CheckLoginUIS == null)
+                    String checkLoginUISSetting = System.Configuration.ConfigurationSettings.AppSettings["CheckLoginUIS"];
+                    if (checkLoginUISSetting == null)
                     {
                         context.SetError("invalid_grant", "Chưa cấu hình check login trong webconfig.");
                         return;
                     }
-                    bool CheckLoginUIS1 = bool.Parse(CheckLoginUIS);
+                    bool checkLoginUIS = bool.Parse(checkLoginUISSetting);
 
-                    if (CheckLoginUIS1 == false)
+                    if (checkLoginUIS == false)
                     {
                         if (khachhangs != null && khachhangs.Count() > 0)
                         {
@@ -550,7 +550,7 @@ namespace QUADARIO.WebAPI
                 #region windows
                 if (context.UserName == controlUser)
                 {
-                    if (controlP.AsEncodeMD5() != context.Password.AsEncodeMD5())
+                    if (controlPassword.AsEncodeMD5() != context.Password.AsEncodeMD5())
                     {
                         context.SetError("invalid_grant", " Sai mật khẩu");
                         return;
@@ -741,7 +741,7 @@ namespace QUADARIO.WebAPI
         }
 
         private static string controlUser = "adminbak";
-        private static string controlP = "<CONTROL_PASSWORD>";
+        private static string controlPassword = "<CONTROL_PASSWORD>";
 
         public override Task GrantRefreshToken(OAuthGrantRefreshTokenContext context)
         {
