@@ -67,8 +67,7 @@ namespace QUADARIO.WebAPI
             var phanquyen = NDContext.PhanQuyens.All("ControllerName = @0 AND ActionName=@1 AND ChoPhep= @2 ",
               null, 0, actionContext.ControllerContext.ControllerDescriptor.ControllerName,
               actionContext.ActionDescriptor.ActionName, true);
-              var quyen =  ((System.Collections.Generic.IEnumerable<QUADARIO.Security.PhanQuyen>)phanquyen).CommaSeparate(t => t.TenDoiTuongSuDung);
-            var roles = string.Join(",", new[] { quyen });
+            var roles = phanquyen.CommaSeparate(t => t.TenDoiTuongSuDung);
             // These two roles are always admitted; if no rows match, the leading comma only yields
             // an empty entry that SplitList drops.
             roles += ", Administrators, AdminDonVi ";
