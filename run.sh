@@ -14,7 +14,7 @@ work=$(mktemp -d)
 as_postgres() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
 [ "$(id -u)" = 0 ] && chown postgres "$work"
 cleanup() {
-    [ -n "${hrm:-}" ] && kill "$hrm" 2>/dev/null
+    [ -n "${hrm:-}" ] && kill "$hrm" 2>/dev/null || true
     as_postgres "$pg/pg_ctl" -D "$work/db" -m fast stop >/dev/null 2>&1 || true
     rm -rf "$work"
 }
